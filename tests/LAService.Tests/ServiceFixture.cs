@@ -59,8 +59,9 @@ namespace LAService.Tests
 			intPort = FreePort();
 			RegistryKey clsReg = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\MINOZA\DSSPlayerPro\License Manager");
 			clsReg.SetValue("ServerPort", intPort);
-			clsReg.CreateSubKey("License").SetValue("Path", strLicensePath);
-			clsReg.CreateSubKey("License").SetValue("DictationLicense", cDictationKey);
+			RegistryKey clsLicenseReg = clsReg.CreateSubKey("License");
+			clsLicenseReg.SetValue("Path", strLicensePath);
+			clsLicenseReg.SetValue("DictationLicense", cDictationKey);
 			clsReg.CreateSubKey("Account").SetValue("Path", strAccountPath);
 			clsReg.Close();
 
