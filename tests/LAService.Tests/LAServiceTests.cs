@@ -50,7 +50,7 @@ namespace LAService.Tests
 			clsFix.clsService.CallOnStop();
 			Assert.Contains("LAService Stop", clsFix.Log());
 			//スレッドが終了しているので応答はない
-			Assert.Equal("", clsFix.Post("<?xml version=\"1.0\" ?><dss_service><request name=\"get_lm_state\"/><data/></dss_service>", null, 1500));
+			Assert.Equal("", clsFix.Request("get_lm_state", "", 1500));
 		}
 		#endregion
 
@@ -151,7 +151,7 @@ namespace LAService.Tests
 		public void DelRegAccount()
 		{
 			clsFix.WriteAccounts(ServiceFixture.Account("u1", cDM, "00", 5000) + ServiceFixture.Account("u2", cDM, "01", 5000));
-			AssertResult("0000", clsFix.Request("del_reg_account", "<acc><name>u1</name><pc>pc1</pc><module>" + cDM + "</module></acc>"));
+			AssertResult("0000", clsFix.Request("del_reg_account", ServiceFixture.Account("u1", cDM, "00", 5000)));
 			string strAccounts = File.ReadAllText(clsFix.strAccountPath);
 			Assert.DoesNotContain("<name>u1</name>", strAccounts);
 			Assert.Contains("<name>u2</name>", strAccounts);
@@ -163,7 +163,7 @@ namespace LAService.Tests
 			clsFix.WriteAccounts(ServiceFixture.Account("u1", cDM, "01", 5000));
 			string strBefore = File.ReadAllText(clsFix.strAccountPath);
 			//使用中
-			AssertResult("1220", clsFix.Request("del_reg_account", "<acc><name>u1</name><pc>pc1</pc><module>" + cDM + "</module></acc>"));
+			AssertResult("1220", clsFix.Request("del_reg_account", ServiceFixture.Account("u1", cDM, "00", 5000)));
 			//項目不足
 			AssertResult("1220", clsFix.Request("del_reg_account", "<acc><name>u1</name><pc>pc1</pc></acc>"));
 			Assert.Equal(strBefore, File.ReadAllText(clsFix.strAccountPath));

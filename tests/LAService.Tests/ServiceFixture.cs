@@ -204,10 +204,10 @@ namespace LAService.Tests
 			}
 		}
 
-		public string Request(string strName, string strData)
+		public string Request(string strName, string strData, int intTimeout = 10000)
 		{
 			return Post("<?xml version=\"1.0\" encoding=\"UTF-8\" ?><dss_service revision=\"0001\"><request name=\"" + strName +
-				"\"/><data>" + strData + "</data></dss_service>");
+				"\"/><data>" + strData + "</data></dss_service>", null, intTimeout);
 		}
 	}
 }
