@@ -281,6 +281,11 @@ namespace LAService
 				catch(XmlException)
 				{
 					ApplicationLog.Error("LAControlThread", "Receive Data Format Error");
+					//応答できない要求の接続を閉じる
+					if (tcpClient != null)
+					{
+						tcpClient.Close();
+					}
 				}
 				catch (OutOfMemoryException)
 				{
@@ -294,6 +299,11 @@ namespace LAService
 				catch(Exception)
 				{
 					ApplicationLog.Error("LAControlThread", "Thread Start Error");
+					//応答できない要求の接続を閉じる
+					if (tcpClient != null)
+					{
+						tcpClient.Close();
+					}
 				}
 			}
 
@@ -1374,8 +1384,8 @@ namespace LAService
 					if (regkey.GetValue(strRegistValueName) != null)
 					{
 						strPath = (string)regkey.GetValue(strRegistValueName);
-						regkey.Close();
 					}
+					regkey.Close();
 				}
 			}
 			catch (System.Security.SecurityException)

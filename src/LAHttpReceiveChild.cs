@@ -47,6 +47,9 @@ namespace LAService
             CmdData clsCmdData = new CmdData();
             //エンコーディング用クラス
             Encoding utf8 = Encoding.UTF8;
+            //チャンクの境界で分かれた複数バイト文字を次の受信へ持ち越すデコーダ
+            Decoder clsDecoder = utf8.GetDecoder();
+            char[] charBuffer = new char[utf8.GetMaxCharCount(byteBuffer.Length)];
 
             try
             {
@@ -63,10 +66,13 @@ namespace LAService
                         break;
                     clsMs.Write(byteBuffer, 0, intBufferSize);
 
-                } while (clsNS.DataAvailable);
+                    //受信中のデータがなくても、HTTPヘッダーの終わりを受信するまでは続ける
+                } while (clsNS.DataAvailable || utf8.GetString(clsMs.ToArray()).IndexOf(cHeaderDelimiter + cHeaderDelimiter) < 0);
 
-                //受信したバイト列を文字列にデコードする
-                string strHttpData = utf8.GetString(clsMs.ToArray());
+                //受信したバイト列を文字列にデコードする（末尾の文字の途中はデコーダに残す）
+                byte[] byteHttpData = clsMs.ToArray();
+                char[] charHttpData = new char[utf8.GetMaxCharCount(byteHttpData.Length)];
+                string strHttpData = new string(charHttpData, 0, clsDecoder.GetChars(byteHttpData, 0, byteHttpData.Length, charHttpData, 0, false));
                 //受信したバイト列を開放する
                 clsMs.Close();
 
@@ -106,7 +112,7 @@ namespace LAService
                             intBufferSize = clsNS.Read(byteBuffer, 0, byteBuffer.Length);
                             if (intBufferSize == 0)
                                 break;
-                            string strBuffer = System.Text.Encoding.GetEncoding(_cEncodeUTF8).GetString(byteBuffer, 0, intBufferSize);
+                            string strBuffer = new string(charBuffer, 0, clsDecoder.GetChars(byteBuffer, 0, intBufferSize, charBuffer, 0, false));
                             strXMLData += strBuffer;
                         }
                         //XMLDocumentインスタンスに読み込んだXMLデータを渡す

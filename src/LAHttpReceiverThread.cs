@@ -130,18 +130,25 @@ namespace LAService
             //デフォルト値
             int intDefault = 80;
 
+            RegistryKey clsReg = null;
             try
             {
-                RegistryKey clsReg = Registry.LocalMachine.OpenSubKey(cRegPath, false);
+                clsReg = Registry.LocalMachine.OpenSubKey(cRegPath, false);
                 if (clsReg != null && clsReg.GetValue(cKeyPort) != null)
                 {
                     intDefault = (int)clsReg.GetValue(cKeyPort);
-                    clsReg.Close();
                 }
             }
             catch (System.Security.SecurityException)
             {
                 ApplicationLog.Error("LAReceiverThread", "Registry Read Error");
+            }
+            finally
+            {
+                if (clsReg != null)
+                {
+                    clsReg.Close();
+                }
             }
             return (intDefault);
         }

@@ -65,6 +65,11 @@ namespace LAService
             {
                 ApplicationLog.Error("LASenderThread", "Send Error");
             }
+            finally
+            {
+                //送信の成否によらずクライアントとの接続を閉じる
+                clsSendTC.Close();
+            }
         }
     }
 }

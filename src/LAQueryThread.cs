@@ -169,11 +169,15 @@ namespace LAService
             {
                 Stream clsResStream = clsMyHttpRes.GetResponseStream();
 
-                //モジュールからのレスポンスをストリームから受信//
-                intRecLength = clsResStream.Read(byteBuffer, 0, cBufSize);
+                //モジュールからのレスポンスをストリームから最後まで受信//
+                MemoryStream clsMs = new MemoryStream();
+                while ((intRecLength = clsResStream.Read(byteBuffer, 0, cBufSize)) > 0)
+                {
+                    clsMs.Write(byteBuffer, 0, intRecLength);
+                }
 
                 //ストリームに格納された受信結果を文字列に格納//
-                strRet = System.Text.Encoding.GetEncoding(932).GetString(byteBuffer, 0, intRecLength);
+                strRet = System.Text.Encoding.GetEncoding(932).GetString(clsMs.ToArray());
                 //受信したログをCSVファイルに書き込む
                 ApplicationLog.LogReceiveCommand(strRet);
 
@@ -198,6 +202,11 @@ namespace LAService
             {
                 ApplicationLog.Error("LAQueryThread", "Receive Error");
                 return;
+            }
+            finally
+            {
+                //レスポンスを閉じて接続を解放する
+                clsMyHttpRes.Close();
             }
         }
     }

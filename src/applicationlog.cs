@@ -42,21 +42,24 @@ namespace LAService
 		static private void LogWrite(string strComment,
 										   EventLogEntryType IconTypeEnum)
 		{
+			EventLog TraceEventLogIns = null;
 			try {
 
 				// EventLogの設定
-				EventLog TraceEventLogIns = new EventLog();
+				TraceEventLogIns = new EventLog();
 				TraceEventLogIns.Log = _cLogType;
 				TraceEventLogIns.Source = _cAppName;
 
 				// EventLogに出力
 				TraceEventLogIns.WriteEntry(_cAppName + " " + strComment, IconTypeEnum);
-				TraceEventLogIns.Dispose();
 
 			}
 			catch (System.ComponentModel.Win32Exception) {
 				// ログ書込み中にエラー発生
 				// ログ書込み失敗の通知も失敗するので握りつぶす
+			}
+			finally {
+				TraceEventLogIns.Dispose();
 			}
 		}
 

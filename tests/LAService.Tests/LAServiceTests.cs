@@ -37,7 +37,7 @@ namespace LAService.Tests
 		[Fact]
 		public void AccountQueryAtStart()
 		{
-			//01と答えたアカウントは状態と日時が更新され、00と答えたアカウントは削除される
+			//01と答えたアカウントは応答の長さによらず状態と日時が更新され、00と答えたアカウントは削除される
 			Assert.Contains("<name>kept</name>", clsFix.strAccountAtStart);
 			Assert.Contains("<status>01</status>", clsFix.strAccountAtStart);
 			Assert.DoesNotContain("20260101T000000", clsFix.strAccountAtStart);
@@ -62,6 +62,8 @@ namespace LAService.Tests
 			Assert.StartsWith("HTTP/1.1 200 OK\r\n", strAnswer);
 			Assert.Contains("<response name=\"get_lm_state\"/><data><state>x</state></data>", strAnswer);
 			AssertResult("0000", strAnswer);
+			//ヘッダーが二つのパケットに分かれて届く
+			AssertResult("0000", clsFix.Request("get_lm_state", "", 3000, "Host"));
 		}
 
 		[Fact]
@@ -128,6 +130,10 @@ namespace LAService.Tests
 			string strAccounts = File.ReadAllText(clsFix.strAccountPath);
 			Assert.Contains("<port>6000</port>", strAccounts);
 			Assert.DoesNotContain("20260101T000000", strAccounts);
+			//本文が複数バイト文字の途中で分かれて届く
+			clsFix.WriteAccounts(ServiceFixture.Account("山田", cDM, "01", 5000));
+			AssertResult("0000", clsFix.Request("send_reg_account", ServiceFixture.Account("山田", cDM, "01", 6000), 10000, "山"));
+			Assert.Contains("<port>6000</port>", File.ReadAllText(clsFix.strAccountPath));
 		}
 
 		[Fact]

@@ -65,21 +65,22 @@ namespace LAService.Tests
 			clsReg.CreateSubKey("Account").SetValue("Path", strAccountPath);
 			clsReg.Close();
 
-			//モジュール役：01と答えるアカウントと、00と答えるアカウントを登録しておく
+			//モジュール役：01と答えるアカウント（応答が1024バイトを超えるものを含む）と、00と答えるアカウントを登録しておく
 			int intModulePort = FreePort();
 			clsModule.Prefixes.Add("http://127.0.0.1:" + intModulePort + "/");
 			clsModule.Start();
 			new Thread(ModuleThread) { IsBackground = true }.Start();
 			WriteAccounts(Account("kept", "Dictation Module", "00", intModulePort) +
-				Account("gone", "Transcription Module", "01", intModulePort));
+				Account("gone", "Transcription Module", "01", intModulePort) +
+				Account("kept" + new string('k', 1024), "Dictation Module", "00", intModulePort));
 
 			clsService.CallOnStart();
 			WaitFor(() => Log().Contains("LAService Start"));
 			strLicenseAtStart = File.ReadAllText(strLicensePath);
-			//二つの応答が書き込まれ終わるまで待つ
+			//同じモジュールへの三つの問い合わせの応答が書き込まれ終わるまで待つ
 			string strAccounts = "";
 			WaitFor(() => (strAccounts = File.ReadAllText(strAccountPath)).Contains("</account_data>") &&
-				strAccounts.Contains("<status>01</status>") && !strAccounts.Contains("gone"));
+				!strAccounts.Contains("<status>00</status>") && !strAccounts.Contains("gone"));
 			strAccountAtStart = strAccounts;
 		}
 
@@ -101,7 +102,7 @@ namespace LAService.Tests
 					XmlDocument xmlDoc = new XmlDocument();
 					xmlDoc.Load(clsCtx.Request.InputStream);
 					XmlNode elemAcc = xmlDoc.SelectSingleNode("/dss_service/data/acc");
-					elemAcc.SelectSingleNode("status").InnerText = elemAcc.SelectSingleNode("name").InnerText == "kept" ? "01" : "00";
+					elemAcc.SelectSingleNode("status").InnerText = elemAcc.SelectSingleNode("name").InnerText.StartsWith("kept") ? "01" : "00";
 					byte[] byteAnswer = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\" ?><dss_service revision=\"0001\">" +
 						"<response name=\"query_reg_account\"/><data>" + elemAcc.OuterXml + "</data></dss_service>");
 					clsCtx.Response.ContentLength64 = byteAnswer.Length;
@@ -179,18 +180,26 @@ namespace LAService.Tests
 
 		/// <summary>
 		/// HTTPで送信し、応答全体を返す（応答がなければ空文字）
+		/// strPauseがあれば、その最初の1バイトまで送ってから間を置いて残りを送る
 		/// </summary>
-		public string Post(string strBody, string strLength = null, int intTimeout = 10000)
+		public string Post(string strBody, string strLength = null, int intTimeout = 10000, string strPause = null)
 		{
 			try
 			{
 				using (TcpClient clsTC = new TcpClient("127.0.0.1", intPort))
 				{
 					clsTC.ReceiveTimeout = intTimeout;
-					byte[] byteHttp = Encoding.UTF8.GetBytes("POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " +
-						(strLength ?? Encoding.UTF8.GetByteCount(strBody).ToString()) + "\r\n\r\n" + strBody);
+					string strHttp = "POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " +
+						(strLength ?? Encoding.UTF8.GetByteCount(strBody).ToString()) + "\r\n\r\n" + strBody;
+					byte[] byteHttp = Encoding.UTF8.GetBytes(strHttp);
+					int intSplit = strPause == null ? 0 : Encoding.UTF8.GetByteCount(strHttp.Substring(0, strHttp.IndexOf(strPause))) + 1;
 					NetworkStream clsNS = clsTC.GetStream();
-					clsNS.Write(byteHttp, 0, byteHttp.Length);
+					if (intSplit > 0)
+					{
+						clsNS.Write(byteHttp, 0, intSplit);
+						Thread.Sleep(300);
+					}
+					clsNS.Write(byteHttp, intSplit, byteHttp.Length - intSplit);
 					return new StreamReader(clsNS, Encoding.UTF8).ReadToEnd();
 				}
 			}
@@ -204,10 +213,10 @@ namespace LAService.Tests
 			}
 		}
 
-		public string Request(string strName, string strData, int intTimeout = 10000)
+		public string Request(string strName, string strData, int intTimeout = 10000, string strPause = null)
 		{
 			return Post("<?xml version=\"1.0\" encoding=\"UTF-8\" ?><dss_service revision=\"0001\"><request name=\"" + strName +
-				"\"/><data>" + strData + "</data></dss_service>", null, intTimeout);
+				"\"/><data>" + strData + "</data></dss_service>", null, intTimeout, strPause);
 		}
 	}
 }
