@@ -1239,7 +1239,7 @@ namespace LAService
 					if (intReturn < 0)
 					{
 						ApplicationLog.Error("LAControlThread", "Not Read LicenseXML");
-						intResult = 1203;
+						intResult = (int)enResultCode.CannotGetLicense;
 					}
 					else
 					{
@@ -1258,7 +1258,7 @@ namespace LAService
 				catch (NullReferenceException)
 				{
 					ApplicationLog.Error("LAControlThread", "Not Read LicenseXML");
-					intResult = 1203;
+					intResult = (int)enResultCode.CannotGetLicense;
 				}
 				break;
 
@@ -1269,7 +1269,7 @@ namespace LAService
 					intReturn = ReadAccountXML(out xmlDoc);
 					if (intReturn < 0)
 					{
-						intResult = 1221;
+						intResult = (int)enResultCode.CannotGetAccount;
 						ApplicationLog.Error("LAControlThread", "Not Read AccountXML");
 					}
 					else
@@ -1298,14 +1298,14 @@ namespace LAService
 				}
 				catch (NullReferenceException)
 				{
-					intResult = 1221;
+					intResult = (int)enResultCode.CannotGetAccount;
 					ApplicationLog.Error("LAControlThread", "Not Read AccountXML");
 				}
 				break;
 
 				//ライセンス一覧設定
 				case cDS_SET_ALL_LICENSE:
-					if (intResult == 0)
+					if (intResult == (int)enResultCode.Success)
 					{
 						elem = clsXDoc.SelectSingleNode(cDS_DATA_TAG);
 						strBuData.Append(elem.InnerXml);
@@ -1320,8 +1320,8 @@ namespace LAService
 							strLicense = elemLic.FirstChild.InnerText;
 							strDate = elemLic.LastChild.InnerText;
 							strModule = strLicense.Substring(0, 4);
-							if ((intResult != 1211 && strModule == "RD5A") ||
-								(intResult != 1210 && strModule == "RT5A"))
+							if ((intResult != (int)enResultCode.TMLicenseFailed && strModule == "RD5A") ||
+								(intResult != (int)enResultCode.DMLicenseFailed && strModule == "RT5A"))
 							{
 								strBuData.Append("<" + cXML_LICENSE_LID + ">");
 								strBuData.Append("<" + cXML_LICENSE_NAME + ">" + SecurityElement.Escape(strLicense) + "</" + cXML_LICENSE_NAME + ">");
