@@ -900,13 +900,13 @@ namespace LAService
 					return false;
 				}
 
-				string strModule = strData.Substring(0, 4);
+				string strModule = strData.Substring(cLICENSE_MODULE_POS, cLICENSE_MODULE_LENG);
 				string strDate = GetNowSystemDate();
 
 				elemList = clsXDoc.SelectNodes(cFILE_LICENSE_ELEM_TAG);
 				foreach (XmlNode elemLic in elemList)
 				{
-					if (strModule == elemLic.FirstChild.InnerText.Substring(0, 4))
+					if (strModule == elemLic.FirstChild.InnerText.Substring(cLICENSE_MODULE_POS, cLICENSE_MODULE_LENG))
 					{
 						//検索成功
 						if (strData != elemLic.FirstChild.InnerText)
@@ -1029,7 +1029,7 @@ namespace LAService
 		private int SearchAccountXML(ref AccData stData, out string strStatus)
 		{
 			XmlNodeList elemList;
-			int intReturn = 0;
+			int intReturn = cSearchNG;
 			strStatus = "";
 			try
 			{
@@ -1319,7 +1319,7 @@ namespace LAService
 						{
 							strLicense = elemLic.FirstChild.InnerText;
 							strDate = elemLic.LastChild.InnerText;
-							strModule = strLicense.Substring(0, 4);
+							strModule = strLicense.Substring(cLICENSE_MODULE_POS, cLICENSE_MODULE_LENG);
 							if ((intResult != (int)enResultCode.TMLicenseFailed && strModule == "RD5A") ||
 								(intResult != (int)enResultCode.DMLicenseFailed && strModule == "RT5A"))
 							{
