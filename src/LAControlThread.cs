@@ -167,7 +167,7 @@ namespace LAService
 		/// </summary>
 		public void ControlThread()
 		{
-			string strDataSendXml = "";
+			string strDataRecvXml = "";
 			string strDataSndXml = "";
 
 			TcpClient tcpClient = null;
@@ -245,12 +245,12 @@ namespace LAService
 					//キューから1つ取り出す。
 					//受信データを抽出する。
 					CmdData stCmdData = _clsLAQueue.Dequeue();
-					strDataSendXml = stCmdData.strData;
+					strDataRecvXml = stCmdData.strData;
 					tcpClient = stCmdData.clsTC;
 
 					//受信データを元に要求コマンド要素を取得する。
 					xmlDoc = new XmlDocument();
-					xmlDoc.LoadXml(strDataSendXml);
+					xmlDoc.LoadXml(strDataRecvXml);
 					
 
 					if(stCmdData.blnRequest)
@@ -928,21 +928,21 @@ namespace LAService
 				{
 					//検索失敗
 					//ライセンス登録
-					XmlElement printElem;
-					printElem = clsXDoc.CreateElement(cXML_LICENSE_LID);
+					XmlElement LidElem;
+					LidElem = clsXDoc.CreateElement(cXML_LICENSE_LID);
 
 					XmlElement LidLICNameElem;
 					LidLICNameElem = clsXDoc.CreateElement(cXML_LICENSE_NAME);
 					LidLICNameElem.InnerText = strData;
-					printElem.AppendChild(LidLICNameElem);
+					LidElem.AppendChild(LidLICNameElem);
 
 					XmlElement LidLICRegDateElem;
 					LidLICRegDateElem = clsXDoc.CreateElement(cXML_LICENSE_REG);
 					LidLICRegDateElem.InnerText = strDate;
-					printElem.AppendChild(LidLICRegDateElem);
+					LidElem.AppendChild(LidLICRegDateElem);
 
 					//ルートにLicenseInfoノードを追加
-					clsXDoc.LastChild.AppendChild(printElem);
+					clsXDoc.LastChild.AppendChild(LidElem);
 					blnReturn = true;
 				}
 				if (blnReturn)
@@ -1471,21 +1471,21 @@ namespace LAService
 				}
 				string strDate = GetNowSystemDate();
 
-				XmlElement printElem;
-				printElem = clsXDoc.CreateElement(cXML_LICENSE_LID);
+				XmlElement LidElem;
+				LidElem = clsXDoc.CreateElement(cXML_LICENSE_LID);
 
 				XmlElement LidLICNameElem;
 				LidLICNameElem = clsXDoc.CreateElement(cXML_LICENSE_NAME);
 				LidLICNameElem.InnerText = strData;
-				printElem.AppendChild(LidLICNameElem);
+				LidElem.AppendChild(LidLICNameElem);
 
 				XmlElement LidLICRegDateElem;
 				LidLICRegDateElem = clsXDoc.CreateElement(cXML_LICENSE_REG);
 				LidLICRegDateElem.InnerText = strDate;
-				printElem.AppendChild(LidLICRegDateElem);
+				LidElem.AppendChild(LidLICRegDateElem);
 
 				//ルートにLicenseInfoノードを追加
-				clsXDoc.LastChild.AppendChild(printElem);
+				clsXDoc.LastChild.AppendChild(LidElem);
 
 				//保存
 				clsXDoc.Save(strLicenseFilePath);
