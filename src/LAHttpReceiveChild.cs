@@ -40,7 +40,7 @@ namespace LAService
         /// </summary>
         public void ReceiveChild()
         {
-            int intBufferSize;
+            int intRecLength;
             int intBodyLength = 0;
             string strXMLData;
             byte[] byteBuffer = new byte[256];
@@ -60,11 +60,11 @@ namespace LAService
                 //受信データを格納するメモリーストリームインスタンス作成
                 do
                 {
-                    intBufferSize = clsNS.Read(byteBuffer, 0, byteBuffer.Length);
+                    intRecLength = clsNS.Read(byteBuffer, 0, byteBuffer.Length);
                     //受信中のデータをすべて受信した場合は抜ける
-                    if (intBufferSize == 0)
+                    if (intRecLength == 0)
                         break;
-                    clsMs.Write(byteBuffer, 0, intBufferSize);
+                    clsMs.Write(byteBuffer, 0, intRecLength);
 
                     //受信中のデータがなくても、HTTPヘッダーの終わりを受信するまでは続ける
                 } while (clsNS.DataAvailable || utf8.GetString(clsMs.ToArray()).IndexOf(cHeaderDelimiter + cHeaderDelimiter) < 0);
@@ -109,10 +109,10 @@ namespace LAService
                         while (Encoding.UTF8.GetByteCount(strXMLData) < intBodyLength)
                         {
                             clsNS = _clsRecvTC.GetStream();
-                            intBufferSize = clsNS.Read(byteBuffer, 0, byteBuffer.Length);
-                            if (intBufferSize == 0)
+                            intRecLength = clsNS.Read(byteBuffer, 0, byteBuffer.Length);
+                            if (intRecLength == 0)
                                 break;
-                            string strBuffer = new string(charBuffer, 0, clsDecoder.GetChars(byteBuffer, 0, intBufferSize, charBuffer, 0, false));
+                            string strBuffer = new string(charBuffer, 0, clsDecoder.GetChars(byteBuffer, 0, intRecLength, charBuffer, 0, false));
                             strXMLData += strBuffer;
                         }
                         //XMLDocumentインスタンスに読み込んだXMLデータを渡す
