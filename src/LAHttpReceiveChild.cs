@@ -191,7 +191,7 @@ namespace LAService
             //HTTP400エラーを作成//
             string strData = "HTTP/1.1 400 Bad Request\r\n\r\n";
             int intLength = Encoding.UTF8.GetByteCount(strData);
-            byte[] byteBuffer = new byte[intLength];
+            byte[] byteBuffer;
 
             try
             {

@@ -43,13 +43,12 @@ namespace LAService
                 {
                     string strHttpHeader = "HTTP/1.1 200 OK\r\nContent-Length: " + intLeng + "\r\nContent-Type: text/xml\r\n\r\n";
                     string strData = strHttpHeader + strResponseData;
-                    byte[] byteBuffer = new byte[Encoding.UTF8.GetByteCount(strData)];
                     //ソケット送信するデータをbyte配列型にエンコーディング//
-                    byteBuffer = System.Text.Encoding.UTF8.GetBytes(strData);
+                    byte[] byteBuffer = System.Text.Encoding.UTF8.GetBytes(strData);
                     //上記のネットワークストリームにbyte配列へ格納したデータの送信を行う//
                     clsNS.Write(byteBuffer, 0, byteBuffer.Length);
                     //sendログにCSVファイルを書き込む
-                    ApplicationLog.LogSendCommand(strData.ToString());
+                    ApplicationLog.LogSendCommand(strData);
                     clsNS.Close();
                 }
             }
