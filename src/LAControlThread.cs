@@ -1520,8 +1520,8 @@ namespace LAService
 					{
 						//ライセンスを格納する変数にプロパテイ値格納
 						strLicense = (string)regkey.GetValue(strKey);
-						regkey.Close();
 					}
+					regkey.Close();
 				}
 			}
 			catch (System.Security.SecurityException)
